@@ -279,6 +279,7 @@ namespace SQLSprocCompareLibrary.Database
                         sp.Schema = sqlReader["specific_schema"].ToString();
                         sp.Name = sqlReader["routine_name"].ToString();
                         sp.Database = this;
+                        GetProcedure(this, new ItemArgs<object>(sp));
                     }
                     sqlReader.Close();
                 }

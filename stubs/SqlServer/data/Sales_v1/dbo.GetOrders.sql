@@ -1,0 +1,3 @@
+create procedure dbo.GetOrders @customerId int
+as
+select id, total from dbo.Orders where customerId = @customerId

@@ -1,0 +1,3 @@
+create procedure report.MonthlyTotals
+as
+select month(placedOn), sum(total) from dbo.Orders group by month(placedOn)

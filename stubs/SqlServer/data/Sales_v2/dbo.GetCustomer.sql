@@ -1,0 +1,3 @@
+create procedure dbo.GetCustomer @id int
+as
+select id, name from dbo.Customers where id = @id

@@ -1,0 +1,3 @@
+create procedure report.YearlyTotals
+as
+select year(placedOn), sum(total) from dbo.Orders group by year(placedOn)
