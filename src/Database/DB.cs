@@ -312,9 +312,9 @@ namespace SQLSprocCompareLibrary.Database
             string connectionString = GetConnectionString();
 
             // syscomments can hold one definition over several rows (colid); they are joined in
-            // the order the reader returns them. OBJECT_ID gives NULL for an unknown name, so no
+            // colid order. OBJECT_ID gives NULL for an unknown name, so no
             // rows come back.
-            string sqlText = "select\tobject_name(id) as routine_name          , cast( ctext as nvarchar(max)) as routine_definition          , colid\t\t from\tsys.syscomments where\tid = OBJECT_ID(@procName)";
+            string sqlText = "select\tobject_name(id) as routine_name          , cast( ctext as nvarchar(max)) as routine_definition          , colid\t\t from\tsys.syscomments where\tid = OBJECT_ID(@procName) order by colid";
 
             SqlConnection sqlConnection = new SqlConnection(connectionString);
             SqlCommand sqlCommand = new SqlCommand(sqlText, sqlConnection);
@@ -367,19 +367,25 @@ namespace SQLSprocCompareLibrary.Database
         private string GetConnectionString()
         {
             // The timeout is 60 seconds. For example, server "S", database "D" with Windows
-            // authentication gives "Server=S;Database=D;Connect
-            // Timeout=60;Trusted_Connection=True;"; Username and Password are then ignored.
-            string connectionString = "Server=" + this.ConInfo.ServerName + ";Database=" + this.ConInfo.DatabaseName + ";Connect Timeout=60";
+            // authentication gives "Data Source=S;Initial Catalog=D;Integrated
+            // Security=True;Connect Timeout=60"; Username and Password are then ignored. The
+            // builder quotes values that hold a separator; a null value leaves its key out.
+            SqlConnectionStringBuilder connectionString = new SqlConnectionStringBuilder();
+            connectionString["Server"] = this.ConInfo.ServerName;
+            connectionString["Database"] = this.ConInfo.DatabaseName;
+            connectionString["Connect Timeout"] = 60;
             if (this.ConInfo.WindowsAuthentication)
             {
-                connectionString = connectionString + ";Trusted_Connection=True;";
+                connectionString["Trusted_Connection"] = true;
             }
             else
             {
-                connectionString = connectionString + ";Trusted_Connection=False;User ID=" + this.ConInfo.Username + ";Password=" + this.ConInfo.Password;
+                connectionString["Trusted_Connection"] = false;
+                connectionString["User ID"] = this.ConInfo.Username;
+                connectionString["Password"] = this.ConInfo.Password;
             }
 
-            return connectionString;
+            return connectionString.ConnectionString;
         }
     }
 }

@@ -18,7 +18,7 @@ namespace SqlServerStandIn
     {
         private const string DatabasesQuery = "select name from sys.databases order by 1";
         private const string RoutinesQuery = "select specific_schema, routine_name from information_schema.routines order by specific_schema, routine_name;";
-        private const string CodeQuery = "select object_name(id) as routine_name , cast( ctext as nvarchar(max)) as routine_definition , colid from sys.syscomments where id = OBJECT_ID(@procName)";
+        private const string CodeQuery = "select object_name(id) as routine_name , cast( ctext as nvarchar(max)) as routine_definition , colid from sys.syscomments where id = OBJECT_ID(@procName) order by colid";
         private const int PacketSize = 4096;
         private const int RowChars = 4000;
 
