@@ -17,12 +17,12 @@ namespace SQLSprocCompareLibrary.DiffEngine
         DeleteSource,
         AddDestination
     }
+    /// <summary>
+    /// The values are set explicitly, so there is no zero member and default(DiffStatus)
+    /// matches no named value.
+    /// </summary>
     internal enum DiffStatus
     {
-        /// <summary>
-        /// The values are set explicitly, so there is no zero member and default(DiffStatus)
-        /// matches no named value.
-        /// </summary>
         Matched = 1,
         NoMatch = -1,
         Unknown = -2

@@ -9,8 +9,8 @@ using Xunit;
 namespace SQLSprocCompareLibrary.Tests
 {
     /// <summary>
-    /// Runs the jobs against the SQL Server stand-in (stubs/SqlServer), started in this process
-    /// on a free port with a data folder written here.
+    /// Runs DB and ProcedureComparerManager against the SQL Server stand-in (stubs/SqlServer),
+    /// started in this process on a free port with a data folder written here.
     /// </summary>
     public class DatabaseTests
     {
